@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WeldaZa
+{
+    public partial class App : Application
+    {
+    }
+}
