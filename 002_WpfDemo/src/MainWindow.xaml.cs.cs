@@ -126,9 +126,8 @@ namespace WpfDemo
                 dlg.Title = @"Save new PDF file...";
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    // Compares against the current target, not the source, so choosing the
-                    // proposed target name again is rejected too.
-                    if (tbTargetFile.Text == dlg.FileName)
+                    // The target must not be the source PDF file.
+                    if (tbSourceFile.Text == dlg.FileName)
                     {
                         MessageBox.Show(this, @"You cannot save to the same PDF file.", "", MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
@@ -263,11 +262,10 @@ namespace WpfDemo
                         System.Windows.Media.Color.FromArgb(dlg.Color.A, dlg.Color.R, dlg.Color.G, dlg.Color.B))
                 };
                 colorPanel.Children.Add(rectangle);
-            }
 
-            // Hidden even when the dialog was cancelled, so the default label can vanish while the
-            // panel is still empty; Clear Color brings it back.
-            lbDefaultColor.Visibility = Visibility.Hidden;
+                // Hidden only once a color was added; Clear Color brings it back.
+                lbDefaultColor.Visibility = Visibility.Hidden;
+            }
 
             if (colorPanel.Children.Count >= 10)
             {
