@@ -1,5 +1,5 @@
-// Stand-in for the pad program FenmeViaMgr.exe: a window of the pad's 1280x800 screen in place of
-// the pad's screen, browser, pen and fingerprint reader. It answers WeldaZa's requests with the
+// Stand-in for the pad program FenmeViaMgr.exe: a 1280x800 window in place of the pad's screen,
+// browser, pen and fingerprint reader. It answers WeldaZa's requests with the
 // window messages and memory-mapped files that WeldaZa's MainWindow writes and reads; mouse strokes
 // over the last sign canvas stand for the pen.
 using System;
