@@ -147,7 +147,7 @@ namespace WeldaZa
         private int RESPONSE_CMD_ID_LANLEROF_DEVICE_CONNECTED = 14;
         private int RESPONSE_CMD_ID_GET_FP_IMAGE = 15;
 
-        private const int MMF_REQUEST_CMD_PARAMETERS_MAX_SIZE = 1024;
+        private const int MMF_REQUEST_CMD_PARAMETERS_MAX_SIZE = 2 + UInt16.MaxValue;
         private MemoryMappedFile m_MMF_RequestCmdParameters;
         private MemoryMappedViewAccessor m_MMVAccessor_RequestCmdParameters;
 
@@ -651,7 +651,7 @@ namespace WeldaZa
 
             try
             {
-                m_wscSockets = new Dictionary<int, IWebSocketConnection>();
+                m_wscSockets = new System.Collections.Concurrent.ConcurrentDictionary<int, IWebSocketConnection>();
 
                 var myUrl = string.Format("ws://127.0.0.1:{0}", m_nWebSocketPortNumber.ToString());
                 DebugWriter.WriteLog("InitWebSocketServer(), strWSUrl=" + myUrl);
@@ -675,6 +675,7 @@ namespace WeldaZa
             {
                 string strErrMsg = ee.Message;
                 DebugWriter.WriteLog("InitWebSocketServer(), strErrMsg=" + strErrMsg);
+                System.Windows.MessageBox.Show(strErrMsg, ni.Text);
 
             }
 
@@ -753,12 +754,9 @@ namespace WeldaZa
             if (sResponseCmdID == RESPONSE_CMD_ID_INITIAL_DEVICE)
             {
                 m_FenmeViaMgrMainWndHandle = wParam;
-                if (sErrorID == ERRID_NO_ERROR)
-                {
-                    m_bSignPadConnected = true;
-                }
+                m_bSignPadConnected = (sErrorID == ERRID_NO_ERROR);
 
-                var socket = m_wscSockets[m_nLastWSClientPort];
+                m_wscSockets.TryGetValue(m_nLastWSClientPort, out var socket);
                 FenmeViaEvent evt = new FenmeViaEvent();
                 evt.Command = m_nLastCommandID;
 
@@ -772,7 +770,7 @@ namespace WeldaZa
                 }
 
                 string strJsonString = JsonConvert.SerializeObject(evt);
-                socket.Send(strJsonString);
+                socket?.Send(strJsonString);
 
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_INITIAL_DEVICE, m_bSignPadConnected=" + m_bSignPadConnected.ToString());
 
@@ -793,9 +791,8 @@ namespace WeldaZa
             {
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_NAVIGATE");
 
-                if (m_wscSockets.Count != 0)
+                if (m_wscSockets.TryGetValue(m_nLastWSClientPort, out var socket))
                 {
-                    var socket = m_wscSockets[m_nLastWSClientPort];
                     FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
                     fenmeViaEvent.Command = m_nLastCommandID; //Priorty to Console.log
                     fenmeViaEvent.Data = m_nPushWebPageType.ToString();
@@ -825,9 +822,8 @@ namespace WeldaZa
 
                 string str = "Save As PDF With Error ID : " + sErrorID.ToString();
 
-                if (m_wscSockets.Count != 0)
+                if (m_wscSockets.TryGetValue(m_nLastWSClientPort, out var socket))
                 {
-                    var socket = m_wscSockets[m_nLastWSClientPort];
                     FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
                     fenmeViaEvent.Command = m_nLastCommandID; //Priorty to Console.log
                     fenmeViaEvent.Data = m_nPushWebPageType.ToString();
@@ -872,9 +868,8 @@ namespace WeldaZa
                 //Send something to web ...
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_GET_SIGNPAD_ID");
 
-                if (m_wscSockets.Count != 0)
+                if (m_wscSockets.TryGetValue(m_nLastWSClientPort, out var socket))
                 {
-                    var socket = m_wscSockets[m_nLastWSClientPort];
                     FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
                     fenmeViaEvent.Command = m_nLastCommandID; //Priorty to Console.log
 
@@ -1028,7 +1023,10 @@ namespace WeldaZa
                 DebugWriter.WriteLog("ProcessRequestFromWebSocket() - leave due to nCount == 0 !!!");
                 return;
             }
-            var socket = m_wscSockets[nPort];
+            if (!m_wscSockets.TryGetValue(nPort, out var socket))
+            {
+                return;
+            }
 
             FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
             fenmeViaEvent.Command = nCmdID; //Priorty to Console.log
@@ -1054,13 +1052,27 @@ namespace WeldaZa
                     break;
 
                 case (int)WSCMDIDList.WSCMD_GetBase64DataFromFilePath:
-                    fenmeViaEvent.Data = GetBase64DataFromFilePath(m_strInputFilePathToGetBase64Data);
-                    fenmeViaEvent.Result = "Success";
+                    try
+                    {
+                        fenmeViaEvent.Data = GetBase64DataFromFilePath(m_strInputFilePathToGetBase64Data);
+                        fenmeViaEvent.Result = "Success";
+                    }
+                    catch (Exception)
+                    {
+                        fenmeViaEvent.Result = "Failed";
+                    }
                     break;
 
                 case (int)WSCMDIDList.WSCMD_DeleteLocalFile:
-                    DeleteLocalFile(m_strToBeDeletedLocalFilePath);
-                    fenmeViaEvent.Result = "Success";
+                    try
+                    {
+                        DeleteLocalFile(m_strToBeDeletedLocalFilePath);
+                        fenmeViaEvent.Result = "Success";
+                    }
+                    catch (Exception)
+                    {
+                        fenmeViaEvent.Result = "Failed";
+                    }
                     break;
 
                 default:
@@ -1218,7 +1230,10 @@ namespace WeldaZa
                 return;
             }
 
-            var socket = m_wscSockets[nPort];
+            if (!m_wscSockets.TryGetValue(nPort, out var socket))
+            {
+                return;
+            }
 
             FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
             fenmeViaEvent.Command = (int)WSCMDIDList.WSCMD_PUSH_WEBPAGE_TO_SIGNPAD;
@@ -1364,7 +1379,7 @@ namespace WeldaZa
                             DebugWriter.WriteLog("ProcessCurrentClientMessage(), Rx WSCMD_SAVE_SIGN_CANVAS_IMAGE...");
                             _RxSaveImageInfo saveImageInfo = JsonConvert.DeserializeObject<_RxSaveImageInfo>(strMessage);
                             string strOutputImageFilePath = saveImageInfo.ImageFilePath;
-                            m_strOutputSignCanvasImageFilePath = Uri.UnescapeDataString(strOutputImageFilePath);
+                            m_strOutputSignCanvasImageFilePath = LocalFileFolder.GetPathInside(Uri.UnescapeDataString(strOutputImageFilePath));
                             m_nCropImageHorizontalMargin = saveImageInfo.CropImageHorizontalMargin;
                             m_nCropImageVerticalMargin = saveImageInfo.CropImageVerticalMargin;
 
@@ -1376,7 +1391,7 @@ namespace WeldaZa
                         {
                             DebugWriter.WriteLog("ProcessCurrentClientMessage(), Rx WSCMD_SAVE_WEBPAGE_AS_PDF_FILE...");
                             string strOutputFilePath = JsonConvert.DeserializeObject<_RxBasicInfo>(strMessage).Data;
-                            m_strOutputSignPDFFilePath = Uri.UnescapeDataString(strOutputFilePath);
+                            m_strOutputSignPDFFilePath = LocalFileFolder.GetPathInside(Uri.UnescapeDataString(strOutputFilePath));
 
                             bNeedToRequestFenmeViaMgr = true;
 
@@ -1400,7 +1415,7 @@ namespace WeldaZa
                         {
                             DebugWriter.WriteLog("ProcessCurrentClientMessage(), Rx WSCMD_GetBase64DataFromFilePath...");
                             string strTemp = JsonConvert.DeserializeObject<_RxBasicInfo>(strMessage).Data;
-                            m_strInputFilePathToGetBase64Data = Uri.UnescapeDataString(strTemp);
+                            m_strInputFilePathToGetBase64Data = LocalFileFolder.GetPathInside(Uri.UnescapeDataString(strTemp));
                         }
                         break;
 
@@ -1408,7 +1423,7 @@ namespace WeldaZa
                         {
                             DebugWriter.WriteLog("ProcessCurrentClientMessage(), Rx WSCMD_DeleteLocalFile...");
                             string strTemp = JsonConvert.DeserializeObject<_RxBasicInfo>(strMessage).Data;
-                            m_strToBeDeletedLocalFilePath = Uri.UnescapeDataString(strTemp);
+                            m_strToBeDeletedLocalFilePath = LocalFileFolder.GetPathInside(Uri.UnescapeDataString(strTemp));
                         }
                         break;
 
@@ -1713,7 +1728,10 @@ namespace WeldaZa
 
         private void ResponseSignCanvas(string strPNGBase64Data)
         {
-            var socket = m_wscSockets[m_nSignWebPageClientPort];
+            if (!m_wscSockets.TryGetValue(m_nSignWebPageClientPort, out var socket))
+            {
+                return;
+            }
             FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
             fenmeViaEvent.Command = (int)WSCMDIDList.WSCMD_UPDATE_SIGN_CANVAS_INFO; //Priorty to Console.log
             fenmeViaEvent.Result = "Success";
@@ -1746,6 +1764,11 @@ namespace WeldaZa
 
         private bool SaveSignCanvasImage(string strOutputImageFilePath, int nHorMargin, int nVerMargin)
         {
+            if (m_currentUpdateSignCanvasInfo == null)
+            {
+                return false;
+            }
+
             int nVisualWidth = m_currentUpdateSignCanvasInfo.Data.Width;
             int nVisualHeight = m_currentUpdateSignCanvasInfo.Data.Height;
 

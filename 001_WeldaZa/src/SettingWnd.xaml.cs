@@ -56,9 +56,9 @@ namespace WeldaZa
                 m_bEnableErrorLog = false;
 
             int nPortNumber;
-            // If parsing fails (an empty box, or more digits than fit in an int), the port passed
-            // to UpdateSettingInfo is kept.
-            if (int.TryParse(tbPortNumber.Text, out nPortNumber))
+            // If parsing fails (an empty box, or more digits than fit in an int) or the number is
+            // no port (1 to 65535), the port passed to UpdateSettingInfo is kept.
+            if (int.TryParse(tbPortNumber.Text, out nPortNumber) && nPortNumber >= 1 && nPortNumber <= 65535)
                 m_nWebSocketPortNumber = nPortNumber;
 
             // Setting DialogResult closes a window opened with ShowDialog and makes ShowDialog
@@ -118,12 +118,12 @@ namespace WeldaZa
 
         private void tbPortNumber_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Assigning Text moves the caret, so its position is saved here and put back after the
-            // non-digits are stripped.
-            int savedcarat = tbPortNumber.SelectionStart;
+            // Assigning Text moves the caret, so its position less the non-digits before it is
+            // saved here and put back after the non-digits are stripped.
+            int savedcarat = rg.Replace(tbPortNumber.Text.Substring(0, tbPortNumber.SelectionStart), "").Length;
             tbPortNumber.Text = rg.Replace(tbPortNumber.Text, "");
 
-            if (tbPortNumber.SelectionStart == 0)
+            if (savedcarat == 0)
                 tbPortNumber.SelectionStart = 0;
             else
                 tbPortNumber.SelectionStart = (savedcarat);

@@ -345,6 +345,9 @@ namespace WpfDemo
             }
             catch (System.Exception e)
             {
+                progress.Visibility = Visibility.Hidden;
+                btnLD1000F.IsEnabled = btnLD1000.IsEnabled = true;
+                signClient = null;
                 tbStatus.Text = "Initial error: " + e;
             }
         }

@@ -53,7 +53,7 @@ namespace Fleck
         public void Start(Action<IWebSocketConnection> config)
         {
             m_listener = CreateListener();
-            m_listener.StartAsync().Wait();
+            m_listener.StartAsync().GetAwaiter().GetResult();
             Task.Run(() => AcceptLoop(config));
         }
 
