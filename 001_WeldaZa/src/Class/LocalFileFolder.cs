@@ -17,15 +17,7 @@ namespace WeldaZa.Class
         public static string GetPathInside(string strFilePath)
         {
             string strFolder = Path.Combine(Path.GetTempPath(), "WeldaZa") + Path.DirectorySeparatorChar;
-            string strFullPath;
-            try
-            {
-                strFullPath = Path.GetFullPath(Path.Combine(strFolder, strFilePath));
-            }
-            catch (Exception)
-            {
-                return string.Empty;
-            }
+            string strFullPath = Path.GetFullPath(Path.Combine(strFolder, strFilePath));
 
             if (!strFullPath.StartsWith(strFolder, StringComparison.OrdinalIgnoreCase))
             {
