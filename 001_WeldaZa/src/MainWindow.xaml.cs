@@ -71,7 +71,7 @@ namespace WeldaZa
         private byte TELRARIX_LD1000_PENMOVE = 2;
         private byte TELRARIX_LD1000_PENUP = 3;
 
-        private string m_strFenmeViaDrverVersion = "V1.0.0";
+        private string m_strFenmeViaDriverVersion = "V1.0.0";
 
         private int m_nLastCommandID = (int)WSCMDIDList.WSCMD_UNKNOWN;
         private int m_nLastWSClientPort;
@@ -993,7 +993,7 @@ namespace WeldaZa
                 m_MMVAccessor_ResponseCmdResults = m_MMF_ResponseCmdResults.CreateViewAccessor();
             }
 
-            String strLD12000InkData = "";
+            String strResponseCmdResults = "";
             if (m_MMF_ResponseCmdResults != null && m_MMVAccessor_ResponseCmdResults != null)
             {
                 UInt16 byteUsedLength = m_MMVAccessor_ResponseCmdResults.ReadUInt16(0);
@@ -1001,9 +1001,9 @@ namespace WeldaZa
                 byte[] ResponseCmdResultsBuffer = new byte[byteUsedLength];
                 m_MMVAccessor_ResponseCmdResults.ReadArray(0 + 2, ResponseCmdResultsBuffer, 0, ResponseCmdResultsBuffer.Length);
 
-                strLD12000InkData = System.Text.Encoding.UTF8.GetString(ResponseCmdResultsBuffer);
+                strResponseCmdResults = System.Text.Encoding.UTF8.GetString(ResponseCmdResultsBuffer);
             }
-            return strLD12000InkData;
+            return strResponseCmdResults;
         }
 
 
@@ -1034,7 +1034,7 @@ namespace WeldaZa
             switch (nCmdID)
             {
                 case (int)WSCMDIDList.WSCMD_GET_VERSION:
-                    fenmeViaEvent.Data = m_strFenmeViaDrverVersion;
+                    fenmeViaEvent.Data = m_strFenmeViaDriverVersion;
                     fenmeViaEvent.Result = "Success";
 
                     break;
@@ -1486,18 +1486,18 @@ namespace WeldaZa
 
         private int GetIndexInSignCanvasObjList(int nUID)
         {
-            int nSignCanvasObjInex = -1;//Not found !
+            int nSignCanvasObjIndex = -1;//Not found !
 
             for (int i = 0; i < m_SignCanvasObjList.Count(); i++)
             {
                 if (m_SignCanvasObjList[i].nUID == nUID)
                 {
-                    nSignCanvasObjInex = i;
+                    nSignCanvasObjIndex = i;
                     break;
                 }
             }
 
-            return nSignCanvasObjInex;
+            return nSignCanvasObjIndex;
         }
 
         public struct SignCanvasRect
@@ -1548,9 +1548,9 @@ namespace WeldaZa
             int nX = nWParam & 0xFFFF;
 
             int nLParam = lParam.ToInt32();
-            int nOneByte = nLParam >> 16;
-            int nSignCanvasUID = nOneByte >> 8;
-            byte pen_state = (byte)(nOneByte & 0xFF);
+            int nHighWord = nLParam >> 16;
+            int nSignCanvasUID = nHighWord >> 8;
+            byte pen_state = (byte)(nHighWord & 0xFF);
             int pressure = nLParam & 0xFFFF;
 
             int nFindIndex = GetIndexInSignCanvasObjList(nSignCanvasUID);
