@@ -328,7 +328,7 @@ namespace WeldaZa
 
             if (m_FenmeViaMgrMainWndHandle != System.IntPtr.Zero)
             {
-                PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SHUTDOWN, (IntPtr)0);
+                PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SHUTDOWN, IntPtr.Zero);
             }
 
             if (m_MMVAccessor_RequestCmdParameters != null)
@@ -374,7 +374,6 @@ namespace WeldaZa
             DebugWriter.WriteLog("MainWindow_Loaded() enter...");
 
             Util.GetDpiSetting(this);
-            uint iRWMForciblyShutdown = m_RWM_ForciblyShutdown;
 
             m_MainWndHandle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             System.Windows.Interop.HwndSource source = System.Windows.Interop.HwndSource.FromHwnd(m_MainWndHandle);
@@ -481,7 +480,7 @@ namespace WeldaZa
                 }
                 else
                 {
-                    PostMessage(m_MainWndHandle, UDM_CHECK_IF_CURRENT_SOCKET_IS_INSIDE_SOCKETLIST, (IntPtr)0, (IntPtr)0);
+                    PostMessage(m_MainWndHandle, UDM_CHECK_IF_CURRENT_SOCKET_IS_INSIDE_SOCKETLIST, IntPtr.Zero, IntPtr.Zero);
                 }
                 return (IntPtr)1;
             }
@@ -587,9 +586,8 @@ namespace WeldaZa
                 }
 
             }
-            catch (Exception ee)
+            catch (Exception)
             {
-                string str = ee.Message;
             }
 
         }
@@ -627,7 +625,7 @@ namespace WeldaZa
 
             if (bAutoReboot == true)
             {
-                string filepath = Assembly.GetExecutingAssembly().Location.ToString();
+                string filepath = Assembly.GetExecutingAssembly().Location;
                 string strWSDLauncherExeFilePath = string.Empty;
 
                 strWSDLauncherExeFilePath = filepath.Replace("WeldaZa.exe", "WSDLauncher.exe");
@@ -684,16 +682,11 @@ namespace WeldaZa
 
         private void OnClientConnected(IWebSocketConnection socket)
         {
-            string clientIpAddress = socket.ConnectionInfo.ClientIpAddress;
-            string clientConnectedIPPort = string.Concat(socket.ConnectionInfo.ClientIpAddress, ":", socket.ConnectionInfo.ClientPort.ToString());
             m_wscSockets.Add(socket.ConnectionInfo.ClientPort, socket);
         }
 
         private void OnClientDisconnected(IWebSocketConnection socket)
         {
-            string clientIpAddress = socket.ConnectionInfo.ClientIpAddress;
-            string clientClosedIPPort = string.Concat(socket.ConnectionInfo.ClientIpAddress, ":", socket.ConnectionInfo.ClientPort.ToString());
-
             if (m_wscSockets.ContainsKey(socket.ConnectionInfo.ClientPort))
             {
                 m_wscSockets.Remove(socket.ConnectionInfo.ClientPort);
@@ -711,19 +704,16 @@ namespace WeldaZa
             {
                 m_currentSocket = socket;
                 m_strCurrentMessage = strMessage;
-                PostMessage(m_MainWndHandle, UDM_CHECK_IF_CURRENT_SOCKET_IS_INSIDE_SOCKETLIST, (IntPtr)0, (IntPtr)0);
+                PostMessage(m_MainWndHandle, UDM_CHECK_IF_CURRENT_SOCKET_IS_INSIDE_SOCKETLIST, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
         private void OnClientBinary(IWebSocketConnection socket, byte[] byteMessage)
         {
-            string str = socket.ConnectionInfo.ClientIpAddress + ":" + socket.ConnectionInfo.ClientPort.ToString();
         }
 
         private void OnError(IWebSocketConnection socket, Exception exception)
         {
-            string str = exception.Message;
-
         }
 
         private void LauchFenmeViaMgrExe()
@@ -820,8 +810,6 @@ namespace WeldaZa
                 //Send something to web ...
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_SAVEASPDF");
 
-                string str = "Save As PDF With Error ID : " + sErrorID.ToString();
-
                 if (m_wscSockets.TryGetValue(m_nLastWSClientPort, out var socket))
                 {
                     FenmeViaEvent fenmeViaEvent = new FenmeViaEvent();
@@ -877,7 +865,6 @@ namespace WeldaZa
                     {
                         string strResponseCmdResults = MMFReadResponseCmdResults();
                         FenmeViaMgr_ResponseResults fenmeViaMgrResponseResults = JsonConvert.DeserializeObject<FenmeViaMgr_ResponseResults>(strResponseCmdResults);
-                        int nCmdID = fenmeViaMgrResponseResults.nCmdID;
                         string strSignPadID = fenmeViaMgrResponseResults.strResult1;
                         fenmeViaEvent.Result = "Success";
                         fenmeViaEvent.Data = strSignPadID;
@@ -898,27 +885,19 @@ namespace WeldaZa
             else if (sResponseCmdID == RESPONSE_CMD_ID_UPDATE_SIGN_CANVAS_RECT)
             {
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_UPDATE_SIGN_CANVAS_RECT");
-
-                string str = "Update Sign Canvas Rect With Error ID : " + sErrorID.ToString();
             }
             else if (sResponseCmdID == RESPONSE_CMD_ID_HIDE_WEB_PAGE)
             {
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_HIDE_WEB_PAGE");
-
-                string str = "Hide Web Page With Error ID : " + sErrorID.ToString();
             }
             else if (sResponseCmdID == RESPONSE_CMD_ID_ENABLE_MOUSE)
             {
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_ENABLE_MOUSE");
-
-                string str = "Enable Mouse With Error ID : " + sErrorID.ToString();
             }
 
             else if (sResponseCmdID == RESPONSE_CMD_ID_CLEAR_SIGN_CANVAS_OBJ_DATA)
             {
                 DebugWriter.WriteLog("ProcessResponseCmdFromFenmeViaMgr(), Rx RESPONSE_CMD_ID_CLEAR_SIGN_CANVAS_OBJ_DATA");
-
-                string str = "Clear Sign Canvas Obj Data With Error ID : " + sErrorID.ToString();
             }
 
             else if (sResponseCmdID == RESPONSE_CMD_ID_GET_FP_IMAGE)
@@ -944,7 +923,6 @@ namespace WeldaZa
 
                             string strResponseCmdResults = MMFReadResponseCmdResults();
                             FenmeViaMgr_ResponseResults fenmeViaMgrResponseResults = JsonConvert.DeserializeObject<FenmeViaMgr_ResponseResults>(strResponseCmdResults);
-                            int nCmdID = fenmeViaMgrResponseResults.nCmdID;
 
                             m_strFPRedImageFilePath = fenmeViaMgrResponseResults.strResult1;
                             ProcessCurrentFPImageAndSignData(m_strFPRedImageFilePath);
@@ -963,7 +941,7 @@ namespace WeldaZa
         {
             if (m_MMF_RequestCmdParameters == null)
             {
-                m_MMF_RequestCmdParameters = MemoryMappedFile.CreateNew("FenmeViaMgr_RequestCmdParameters", (long)MMF_REQUEST_CMD_PARAMETERS_MAX_SIZE);
+                m_MMF_RequestCmdParameters = MemoryMappedFile.CreateNew("FenmeViaMgr_RequestCmdParameters", MMF_REQUEST_CMD_PARAMETERS_MAX_SIZE);
             }
 
             if (m_MMVAccessor_RequestCmdParameters == null)
@@ -1098,7 +1076,7 @@ namespace WeldaZa
                     break;
 
                 case (int)WSCMDIDList.WSCMD_GET_SIGNPAD_ID:
-                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_GET_SIGNPAD_ID, (IntPtr)0);
+                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_GET_SIGNPAD_ID, IntPtr.Zero);
                     break;
 
                 case (int)WSCMDIDList.WSCMD_PUSH_WEBPAGE_TO_SIGNPAD:
@@ -1111,11 +1089,11 @@ namespace WeldaZa
                     });
 
                     MMFWriteRequestCmdParameters(strPushWebPageToSignPadInfo);
-                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_NAVIGATE, (IntPtr)0);
+                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_NAVIGATE, IntPtr.Zero);
                     break;
 
                 case (int)WSCMDIDList.WSCMD_UNINITIAL:
-                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SHUTDOWN, (IntPtr)0);
+                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SHUTDOWN, IntPtr.Zero);
                     break;
 
                 case (int)WSCMDIDList.WSCMD_ENABLE_MOUSE:
@@ -1199,7 +1177,7 @@ namespace WeldaZa
 
                     ResetCropSignAndFPImageRectInfo();
 
-                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_CLEAR_SIGN_CANVAS_OBJ_DATA, (IntPtr)0);
+                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_CLEAR_SIGN_CANVAS_OBJ_DATA, IntPtr.Zero);
                     ClearSignCanvasObjData(true);
                     break;
 
@@ -1212,7 +1190,7 @@ namespace WeldaZa
                     });
 
                     MMFWriteRequestCmdParameters(strSavePDFActionInfo);
-                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SAVEASPDF, (IntPtr)0);
+                    PostMessage(m_FenmeViaMgrMainWndHandle, m_RWM_RequestCmdToFenmeViaMgr, (IntPtr)REQUEST_CMD_ID_SAVEASPDF, IntPtr.Zero);
                     break;
 
                 default:
@@ -1580,7 +1558,7 @@ namespace WeldaZa
 
                 if (sigInkData.nState == TELRARIX_LD1000_PENUP)
                 {
-                    PostMessage(m_MainWndHandle, m_RWM_StartRenderSignDataOnWeldaZa, (IntPtr)nSignCanvasUID, (IntPtr)0);
+                    PostMessage(m_MainWndHandle, m_RWM_StartRenderSignDataOnWeldaZa, (IntPtr)nSignCanvasUID, IntPtr.Zero);
                 }
             }
         }
@@ -1856,9 +1834,8 @@ namespace WeldaZa
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strExMsg = ex.Message;
             }
 
             return isSuccess;
