@@ -123,10 +123,7 @@ namespace WeldaZa
             int savedcarat = rg.Replace(tbPortNumber.Text.Substring(0, tbPortNumber.SelectionStart), "").Length;
             tbPortNumber.Text = rg.Replace(tbPortNumber.Text, "");
 
-            if (savedcarat == 0)
-                tbPortNumber.SelectionStart = 0;
-            else
-                tbPortNumber.SelectionStart = (savedcarat);
+            tbPortNumber.SelectionStart = savedcarat;
 
             // The hint shows only while the box differs from the port given to UpdateSettingInfo.
             // For example, 8080 against 8081 shows it, and typing 8080 back clears it.

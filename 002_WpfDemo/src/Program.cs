@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 
@@ -9,8 +7,6 @@ namespace WpfDemo
     public class App : Application
     {
         [STAThread]
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
         public static void Main()
         {
             var app = new App();
